@@ -73,7 +73,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
             return Fail($"integration time {ms} ms is outside 1 to 60000 ms");
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             _integrationMs = ms;
             return true;
         }
@@ -88,7 +88,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
     {
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             ms = _integrationMs;
             return true;
         }
@@ -100,7 +100,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
             return Fail($"unknown trigger mode {mode.Mode}");
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             _trigger = mode;
             return true;
         }
@@ -118,7 +118,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
         double ms;
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             ms = _integrationMs;
         }
         lock (_acquire)
@@ -141,7 +141,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
 
     public bool ClearSpectrumBuffer(int timeoutMs)
     {
-        lock (_state) return _open || Fail("device is not open");
+        lock (_state) return !NotOpen();
     }
 
     public bool FinishAcquire()
@@ -157,7 +157,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
     {
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             UpdateTemperature();
             _tecOn = on;
             return true;
@@ -170,7 +170,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
     {
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             UpdateTemperature();
             celsius = Math.Round(_sensorC, 2);
             return true;
@@ -183,7 +183,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
     {
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             celsius = _presetC;
             return true;
         }
@@ -193,7 +193,7 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
     {
         lock (_state)
         {
-            if (!_open) return Fail("device is not open");
+            if (NotOpen()) return false;
             UpdateTemperature();
             _presetC = celsius;
             return true;
@@ -206,6 +206,13 @@ internal sealed class SimulatedSpectrometer : SDK.ISpectrometer, NET.SDK.ISpectr
         double target = _tecOn ? _presetC : Ambient;
         _sensorC = target + (_sensorC - target) * Math.Exp(-_sinceTemperature.Elapsed.TotalSeconds / TecSeconds);
         _sinceTemperature.Restart();
+    }
+
+    // Called under _state: a call on a device that is not open fails and says so.
+    private bool NotOpen()
+    {
+        if (!_open) Fail("device is not open");
+        return !_open;
     }
 
     private bool Fail(string message)
