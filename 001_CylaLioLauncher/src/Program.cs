@@ -85,7 +85,10 @@ internal static class Program
 
                 // ③ 等待主窗口就绪（最长 25 秒），启动画面保持可见
                 splash.SetStatus("正在初始化界面...");
-                WaitForMainWindow(_appProc, timeoutMs: 25000);
+                // A main program that exits before its window shows has failed to start, and goes
+                // down the failure path. One still running when the wait ends counts as started.
+                if (!WaitForMainWindow(_appProc, timeoutMs: 25000) && _appProc.HasExited)
+                    throw new InvalidOperationException($"主程序已退出（退出码 {_appProc.ExitCode}）");
 
                 // 标记启动完成
                 _appLaunched = true;

@@ -115,18 +115,30 @@ namespace ObdeBex
             var sp = Ideaoptics.NET.SDK.Wrapper.GetSpectrometer(localIp, localPort, spIp, spPort)
                      ?? throw new IOException($"获取光谱仪实例失败 ({spIp}:{spPort})");
 
-            // A failed Connect throws without calling Close on sp.
-            if (!sp.Connect())
+            string serial, model;
+            int pixels;
+            double[] wl;
+            try
             {
-                var detail = GetSdkError(sp);
-                throw new IOException($"连接 {spIp}:{spPort} 失败：{detail}");
-            }
+                if (!sp.Connect())
+                {
+                    var detail = GetSdkError(sp);
+                    throw new IOException($"连接 {spIp}:{spPort} 失败：{detail}");
+                }
 
-            var serial = (sp.GetSerialNumber() ?? "");
-            var model  = (sp.GetTypeName()     ?? "");
-            var pixels = sp.GetPixelNumber();
-            var wlList = sp.GetWavelength();
-            var wl     = wlList != null ? wlList.ToArray() : Array.Empty<double>();
+                serial = (sp.GetSerialNumber() ?? "");
+                model  = (sp.GetTypeName()     ?? "");
+                pixels = sp.GetPixelNumber();
+                var wlList = sp.GetWavelength();
+                wl     = wlList != null ? wlList.ToArray() : Array.Empty<double>();
+            }
+            catch
+            {
+                // A failed Connect or info query closes sp before the exception goes on, so its
+                // socket is not left open.
+                try { sp.Close(); } catch { }
+                throw;
+            }
 
             // SDK queries run before the lock so a slow device does not block other callers. The
             // duplicate check happens under the lock, though, so two concurrent connects to the
@@ -306,9 +318,10 @@ namespace ObdeBex
         public void StartContinuous(int channelId)
         {
             var dev = FindDevice(channelId);
-            // A live, uncancelled token means the loop is already running, so the call is a no-op.
-            // After StopContinuousInternal, Cts is null and a new loop can start.
-            if (dev.Cts != null && !dev.Cts.IsCancellationRequested)
+            // A live, uncancelled token on an unfinished task means the loop is already running, so
+            // the call is a no-op. After StopContinuousInternal, or once the loop has ended on an
+            // error, a new loop can start.
+            if (dev.Cts != null && !dev.Cts.IsCancellationRequested && dev.Task?.IsCompleted == false)
                 return;
 
             var cts   = new CancellationTokenSource();
@@ -346,9 +359,8 @@ namespace ObdeBex
                     catch (Exception ex)
                     {
                         ErrorOccurred?.Invoke($"通道 {channelId} 采集异常：{ex.Message}");
-                        // Any exception ends the loop for good after one ErrorOccurred. Cts is not
-                        // cleared here, so StartContinuous will still treat the channel as running
-                        // until StopContinuous is called.
+                        // Any exception ends the loop after one ErrorOccurred, until StartContinuous
+                        // is called again.
                         break;
                     }
                 }
