@@ -32,11 +32,7 @@ namespace ObdeBex
 
         private readonly List<NetDevice> _connected = new List<NetDevice>();
         private readonly object _connectLock = new object();
-        /// <summary>
-        /// This must stay equal to ChannelOffset, because callers rely on network channel IDs being
-        /// at least that value.
-        /// </summary>
-        private int _nextChannelId = 100; // network channels start at 100
+        private int _nextChannelId = ChannelOffset;
 
         /// <summary>Net-device channel IDs start at this offset.</summary>
         public const int ChannelOffset = 100;
@@ -122,15 +118,13 @@ namespace ObdeBex
             {
                 if (!sp.Connect())
                 {
-                    var detail = GetSdkError(sp);
-                    throw new IOException($"连接 {spIp}:{spPort} 失败：{detail}");
+                    throw new IOException($"连接 {spIp}:{spPort} 失败：{GetSdkError(sp)}");
                 }
 
-                serial = (sp.GetSerialNumber() ?? "");
-                model  = (sp.GetTypeName()     ?? "");
+                serial = sp.GetSerialNumber() ?? "";
+                model  = sp.GetTypeName() ?? "";
                 pixels = sp.GetPixelNumber();
-                var wlList = sp.GetWavelength();
-                wl     = wlList != null ? wlList.ToArray() : Array.Empty<double>();
+                wl     = sp.GetWavelength()?.ToArray() ?? Array.Empty<double>();
             }
             catch
             {
@@ -271,9 +265,8 @@ namespace ObdeBex
                 throw new IOException($"通道 {channelId} 单次采集失败：{GetSdkError(dev.Spectrometer)}");
             }
 
-            // The samples are widened to double into a new array, so callers do not share SDK
-            // buffers.
-            return sd.Spectrum.Select(v => (double)v).ToArray();
+            // The samples are copied into a new array, so callers do not share SDK buffers.
+            return sd.Spectrum.ToArray();
         }
 
         /// <summary>
@@ -305,7 +298,7 @@ namespace ObdeBex
                     // A false return or null spectrum drops the device silently. Only exceptions
                     // are logged.
                     if (ok && sd?.Spectrum != null)
-                        results.Add((dev.ChannelId, sd.Spectrum.Select(v => (double)v).ToArray()));
+                        results.Add((dev.ChannelId, sd.Spectrum.ToArray()));
                 }
                 catch (Exception ex)
                 {
@@ -352,7 +345,7 @@ namespace ObdeBex
                         {
                             // FrameArrived is raised on a thread-pool thread, not on the caller's
                             // thread. Each frame is a fresh array.
-                            FrameArrived?.Invoke(channelId, sd.Spectrum.Select(v => (double)v).ToArray());
+                            FrameArrived?.Invoke(channelId, sd.Spectrum.ToArray());
                         }
                     }
                     catch (OperationCanceledException) { break; }
@@ -485,8 +478,7 @@ namespace ObdeBex
         {
             try
             {
-                string msg = "";
-                sp.GetLastError(out msg);
+                sp.GetLastError(out string msg);
                 // Blank SDK messages are replaced, so exception text always carries a reason.
                 return string.IsNullOrWhiteSpace(msg) ? "SDK 调用失败" : msg;
             }
