@@ -233,12 +233,10 @@ public sealed class SpectrometerDriver : IDisposable
 
         foreach (var entry in _connectedDevices)
         {
-            int channelId = entry.ChannelId;
-            var localDev  = entry.Dev;          // 直接复用 Connect 时获取的实例
+            int cid       = entry.ChannelId;    // 闭包捕获，避免循环变量问题
+            ISpectrometer sp = entry.Dev;       // 直接复用 Connect 时获取的实例
             var cts       = new CancellationTokenSource();
             var token     = cts.Token;
-            int cid       = channelId;          // 闭包捕获，避免循环变量问题
-            ISpectrometer sp = localDev;
 
             // 清空积分缓冲，确保第一帧数据完整
             try { sp.ClearSpectrumBuffer(500); } catch { /* 不影响采集 */ }
@@ -322,10 +320,8 @@ public sealed class SpectrometerDriver : IDisposable
     // 返回第一台能成功读取 TEC 当前温度的已连接设备
     private ISpectrometer? FindTecCapableDevice()
     {
-        foreach (var entry in _connectedDevices)
+        foreach (var (idx, dev, _) in _connectedDevices)
         {
-            int idx = entry.ChannelId;
-            var dev = entry.Dev;
             try
             {
                 double temp = 0.0;
