@@ -186,9 +186,9 @@ public class SplashForm : Form
         try
         {
             // If the resource is missing, the form keeps its default icon.
-            using var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.ico");
+            using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.ico");
             if (s != null)
-                Icon = new System.Drawing.Icon(s);
+                Icon = new Icon(s);
         }
         catch { }
 
@@ -204,7 +204,7 @@ public class SplashForm : Form
         {
             // A second stream is opened because the first one was disposed after building the
             // icon.
-            using var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.ico");
+            using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.ico");
             if (s != null)
                 _logo.Image = new Icon(s, 96, 96).ToBitmap();
         }
